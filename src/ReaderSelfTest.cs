@@ -158,7 +158,7 @@ internal static class ReaderSelfTest
                 schema = 1,
                 revision = 19,
                 phase = "machine-chain-rejected",
-                leader = "https://192.168.1.24:18443/"
+                ledgerUrl = "https://192.168.1.24:18443/"
             }));
             Check(LedgerTrustStatus.Read(trustDir, "https://192.168.1.25:18443/") == "not-reported");
             Check(LedgerTrustStatus.Read(trustDir, "https://192.168.1.24:18443/") == "machine-chain-rejected");
@@ -169,7 +169,7 @@ internal static class ReaderSelfTest
                 schema = 1,
                 revision = 19,
                 phase = "machine-root-migrated",
-                leader = "https://192.168.1.24:18443/",
+                ledgerUrl = "https://192.168.1.24:18443/",
                 userRootTrusted = false
             }));
             Check(LedgerTrustStatus.Read(trustDir, "https://192.168.1.24:18443/") == "not-reported");
