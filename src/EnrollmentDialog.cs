@@ -85,7 +85,8 @@ sealed class EnrollmentDialog : Form
     {
         // Absolute row and column sizes are given in 96-DPI units and multiplied here, e.g. 88
         // becomes 132 at 144 DPI. This has to run before base.OnLoad lays the form out.
-        ScaleLayoutMetrics(DeviceDpi / 96f);
+        // Mono's WinForms has no DeviceDpi; with AutoScaleMode.Dpi the current dimensions are the device's DPI.
+        ScaleLayoutMetrics(CurrentAutoScaleDimensions.Width / 96f);
         base.OnLoad(e);
     }
 

@@ -22,6 +22,35 @@ static class Native
     [DllImport("user32.dll")] static extern bool CloseDesktop(IntPtr desktop);
     [DllImport("user32.dll")] public static extern bool LockWorkStation();
     [DllImport("wtsapi32.dll")] public static extern bool WTSLogoffSession(IntPtr server, int session, bool wait);
+    [DllImport("advapi32.dll")] static extern bool GetTokenInformation(IntPtr token, int infoClass, IntPtr info, int length, out int needed);
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode)] static extern bool LookupAccountSidW(string? system, byte[] sid, StringBuilder name, ref int nameLength, StringBuilder domain, ref int domainLength, out int use);
+
+    /// <summary>
+    /// The SID of the current token's user (TokenUser), read as Win32 does: Mono's WindowsIdentity.User
+    /// is not implemented.
+    /// </summary>
+    public static string? UserSid()
+    {
+        var token = WindowsIdentity.GetCurrent().Token;
+        GetTokenInformation(token, 1, IntPtr.Zero, 0, out var needed);
+        var buffer = Marshal.AllocHGlobal(Math.Max(needed, 1));
+        try { return GetTokenInformation(token, 1, buffer, needed, out _) ? new SecurityIdentifier(Marshal.ReadIntPtr(buffer)).Value : null; }
+        finally { Marshal.FreeHGlobal(buffer); }
+    }
+
+    /// <summary>
+    /// DOMAIN\name of a SID, as Translate(typeof(NTAccount)) gives it; Mono's Translate maps no local
+    /// account.
+    /// </summary>
+    public static string AccountName(string sid)
+    {
+        var identifier = new SecurityIdentifier(sid);
+        var binary = new byte[identifier.BinaryLength];
+        identifier.GetBinaryForm(binary, 0);
+        int nameLength = 256, domainLength = 256;
+        StringBuilder name = new(nameLength), domain = new(domainLength);
+        return LookupAccountSidW(null, binary, name, ref nameLength, domain, ref domainLength, out _) ? domain + "\\" + name : throw new IdentityNotMappedException();
+    }
 
     /// <summary>
     /// True only when the config holds a 64-character hex bootstrap hash and a 32-character hex

@@ -133,7 +133,7 @@ class Program
                 // Config is reread on every request, so edits apply without a restart.
                 using var configDocument = JsonDocument.Parse(File.ReadAllText(configPath));
                 var cfg = configDocument.RootElement;
-                string? identity = WindowsIdentity.GetCurrent().User?.Value;
+                string? identity = Native.UserSid();
                 int session = Process.GetCurrentProcess().SessionId;
                 bool sidOk = cfg.GetProperty("role").GetString() == "after-sales" && identity == cfg.GetProperty("userSid").GetString();
                 bool originMatches = request.GetProperty("origin").GetString() == cfg.GetProperty("origin").GetString();

@@ -14,11 +14,15 @@ internal sealed class RawReader:NativeWindow
  [DllImport("user32.dll")] static extern bool RegisterRawInputDevices(Registration[] devices,uint count,uint size);
  public event Action<string,ushort,bool> Key;public event Action DevicesChanged;
  public event Action<string,bool> DeviceChanged;
- public RawReader(){CreateHandle(new CreateParams{Caption="MELTATRA reader input",Parent=new IntPtr(-3)});
- // Usage page 1, usage 6 registers keyboards; the flags ask for input in the background and device
+ public RawReader(){CreateHandle(new CreateParams{Caption="MELTATRA reader input"});
+ // A hidden top-level window, not HWND_MESSAGE (-3), which Mono's X11 driver cannot parent to; it
+ // gets the same raw input. Usage page 1, usage 6 registers keyboards; the flags ask for input in the background and device
  // change notices. On failure the window is destroyed before throwing.
  if(!RegisterRawInputDevices(new[]{new Registration{Page=1,Usage=6,Flags=0x2100,Target=Handle}},1,(uint)Marshal.SizeOf(typeof(Registration)))){DestroyHandle();throw new InvalidOperationException("Reader registration failed.");}
  }
+ // Mono's X11 driver takes every window for a control's and throws InvalidCastException here; the
+ // handle is released all the same.
+ public override void DestroyHandle(){try{base.DestroyHandle();}catch(InvalidCastException){ReleaseHandle();}}
  /// <summary>
  /// Paths are upper-cased before hashing, so device names differing only in case hash equally.
  /// </summary>
@@ -76,10 +80,10 @@ internal static class ReaderEnrollment
  static void CheckLocalOwner(System.Text.Json.Nodes.JsonObject cfg)
  {
   if(cfg["accountCreatedByPackage"]?.GetValue<bool>()!=true||cfg["userName"]?.GetValue<string>() is not string localName||localName.Length==0||cfg["userSid"]?.GetValue<string>() is not string sid||sid.Length==0)throw new InvalidOperationException();
-  var account=new System.Security.Principal.SecurityIdentifier(sid).Translate(typeof(System.Security.Principal.NTAccount));
+  var account=Native.AccountName(sid);
   // The stored SID must resolve to this machine's local account of the stored name, so a config
   // copied from another computer fails.
-  if(!account.Value.Equals(Environment.MachineName+"\\"+localName,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException();
+  if(!account.Equals(Environment.MachineName+"\\"+localName,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException();
  }
  public static int Run(bool initialize,string previewPath=null,bool add=false,bool resetBootstrap=false)
  {
@@ -112,6 +116,9 @@ internal static class ReaderEnrollment
      form.Close();}
     catch{result=23;MessageBox.Show("绑定未保存（AS-READER-SAVE）。请检查维护权限或配置是否被其他维护窗口修改；未清空管理员卡。","保存失败");}
    };
+   // Mono's X11 driver gives focus back to no window when a message box closes; reader keys count
+   // only while the dialog has it.
+   form.SaveAction.Click+=(_,_)=>form.Focus();
    timer.Start();Application.Run(form);timer.Stop();return result;}
   finally{window?.DestroyHandle();form?.Dispose();}
  }catch{MessageBox.Show(stage=="configuration"?"售后配置或本机账号归属未通过检查（AS-READER-CONFIG）。请先完成一键部署；如尚无管理员卡，可从维护管理员账号重置初始化密码。不要复制旧电脑的 config.json。":"读卡输入服务未启动（AS-READER-INPUT）。请重新打开设置并检测设备；不要用键盘输入管理员卡。","管理员与读卡器设置失败");return stage=="configuration"?20:22;}
