@@ -6,14 +6,20 @@ using Xunit;
 
 public class CommandLineTests
 {
-    /// <summary>Runs the program as its callers do, under Mono, and returns its exit code and output.</summary>
-    internal static (int Code, string Output) Run(params string[] args)
+    internal static readonly string Folder = Path.GetDirectoryName(typeof(Program).Assembly.Location)!;
+
+    /// <summary>Runs the program as its callers do, under Mono in its own folder, and returns its exit code and output.</summary>
+    internal static (int Code, string Output) Run(params string[] args) => Run(out _, args);
+
+    internal static (int Code, string Output) Run(out string error, params string[] args)
     {
-        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { typeof(Program).Assembly.Location }.Concat(args).Select(a => "\"" + a + "\"")))
-            { UseShellExecute = false, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { "Security.exe" }.Concat(args).Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Folder };
         using var process = Process.Start(start)!;
+        var errors = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
+        error = errors.Result;
         return (process.ExitCode, output.Trim());
     }
 

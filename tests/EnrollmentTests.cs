@@ -65,10 +65,16 @@ public class EnrollmentTests
         return caption;
     }
 
+    /// <summary>
+    /// Swipes a card once the dialog has focus (reader keys count only then), and waits until it is
+    /// seen and its last key released, so that a box opened next cannot take that key.
+    /// </summary>
     static void Swipe(EnrollmentDialog dialog, string device, string card, Func<EnrollmentDialog, bool> seen)
     {
+        Until(() => On(dialog, () => dialog.ContainsFocus));
         Line(device + " " + card);
         Until(() => On(dialog, () => seen(dialog)));
+        Thread.Sleep(100);
     }
 
     /// <summary>Swipes twice, 500 ms apart, and saves through the confirmation box.</summary>
@@ -79,6 +85,13 @@ public class EnrollmentTests
         Swipe(dialog, device, card, d => d.SaveAction.Enabled);
         dialog.BeginInvoke(() => dialog.SaveAction.PerformClick());
         Answer(DialogResult.Yes);
+    }
+
+    /// <summary>Enters the bootstrap password the shipped config holds.</summary>
+    static EnrollmentDialog Verified(EnrollmentDialog dialog)
+    {
+        dialog.Invoke(() => { dialog.Password.Text = "123"; dialog.Verify.PerformClick(); });
+        return dialog;
     }
 
     static int Run(string mode, Action<Func<EnrollmentDialog>> script)
@@ -96,7 +109,7 @@ public class EnrollmentTests
         driver.Start();
         int result = ReaderEnrollment.Run(mode == "--initialize", null, mode == "--add-admin", mode == "--reset-bootstrap");
         driver.Join(10000);
-        if (failure != null) throw failure;
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
         return result;
     }
 
@@ -108,8 +121,7 @@ public class EnrollmentTests
         Line("+" + reader);
         Assert.Equal(0, Run("--initialize", dialog =>
         {
-            var d = dialog();
-            d.BeginInvoke(() => { d.Password.Text = "123"; d.Verify.PerformClick(); });
+            var d = Verified(dialog());
             Enrol(d, reader, Card);
             Assert.Equal("登记完成", Answer(DialogResult.OK));
         }));
@@ -129,12 +141,11 @@ public class EnrollmentTests
         Line("+" + reader);
         Assert.Equal(2, Run("--initialize", dialog =>
         {
-            var d = dialog();
-            d.BeginInvoke(() => { d.Password.Text = "123"; d.Verify.PerformClick(); });
+            var d = Verified(dialog());
             Swipe(d, reader, Card, d => d.CandidateCard == Card);
             Line("-" + reader);
             Until(() => On(d, () => d.CandidateCard == null));
-            d.BeginInvoke(() => d.RetryReader.PerformClick());
+            d.Invoke(() => d.RetryReader.PerformClick());
             Line("+" + reader);
             Swipe(d, reader, Card, d => d.CandidateCard == Card);
             Thread.Sleep(500);
