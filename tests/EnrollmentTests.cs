@@ -230,7 +230,10 @@ public class EnrollmentTests
     public void NonAdministratorIsRefused()
     {
         Install();
-        using var mode = Process.Start(new ProcessStartInfo("setpriv", $"--reuid=65534 --regid=65534 --clear-groups mono \"{typeof(Program).Assembly.Location}\" --add-admin") { UseShellExecute = false })!;
+        // nobody may not reach the checkout: it runs a copy of the program from the temp folder.
+        var copy = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+        foreach (var file in Directory.GetFiles(CommandLineTests.Folder)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        using var mode = Process.Start(new ProcessStartInfo("setpriv", $"--reuid=65534 --regid=65534 --clear-groups mono {copy}/Security.exe --add-admin") { UseShellExecute = false })!;
         // The refusal's box: its OK button is a window of that name; Return answers it.
         Process.Start("xdotool", "search --sync --onlyvisible --name ^OK$")!.WaitForExit(10000);
         Process.Start("xdotool", "key Return")!.WaitForExit();
