@@ -95,7 +95,7 @@ BOOL LookupAccountSidW(const WCHAR *system, const uint8_t *sid, WCHAR *name, uin
 }
 
 /* Readers: a handle is a device's index + 1; a WM_INPUT handle is the key event's sequence number. */
-static struct { char path[256]; int plugged; } devices[64];
+static struct { char path[512]; int plugged; } devices[64];
 static int device_count;
 static struct { uintptr_t device; uint16_t flags, key; } events[256];
 static uintptr_t event_sequence;
@@ -105,6 +105,8 @@ static Display *display;
 static Atom post_atom;
 static Window target;
 static int following;
+static volatile int stopping;
+static pthread_t follower;
 static int (*previous_handler)(Display *, XErrorEvent *);
 
 static int on_error(Display *d, XErrorEvent *e) { return d == display ? 0 : previous_handler ? previous_handler(d, e) : 0; }
@@ -159,8 +161,12 @@ static void read_new_lines(int deliver) {
   fclose(stream);
 }
 static void *follow(void *unused) {
-  for (;;) read_new_lines(1), usleep(20000);
+  while (!stopping) read_new_lines(1), usleep(20000);
   return NULL;
+}
+/* The follower stops before the process exits or the library is unloaded, not in the middle of them. */
+__attribute__((destructor)) static void stop(void) {
+  if (following) stopping = 1, pthread_join(follower, NULL);
 }
 static void catch_up(void) {
   if (!following) read_new_lines(0);
@@ -176,8 +182,7 @@ BOOL RegisterRawInputDevices(const Registration *list, uint32_t count, uint32_t 
   }
   catch_up();
   target = (Window)list[0].target;
-  pthread_t thread;
-  if (!following && !pthread_create(&thread, NULL, follow, NULL)) following = 1, pthread_detach(thread);
+  if (!following && !pthread_create(&follower, NULL, follow, NULL)) following = 1;
   return following;
 }
 typedef struct { void *handle; uint32_t type; } Device;
