@@ -25,6 +25,14 @@ public class EnrollmentTests
     internal static string Device(string name) => @"\\?\HID#VID_5E11&PID_" + name + @"#1&0&0000#{884b96c3-56ef-11d1-bc8c-00a0c91e6bf6}";
     internal static void Line(string text) => File.AppendAllText(Reader, text + "\n");
 
+    /// <summary>Plugs the reader of that name in and returns its device path.</summary>
+    internal static string Plugged(string name)
+    {
+        var device = Device(name);
+        Line("+" + device);
+        return device;
+    }
+
     /// <summary>Installs the shipped config, with a first card enrolled on <paramref name="bound"/> if given.</summary>
     internal static JsonObject Install(string? bound = null, Action<JsonObject>? change = null)
     {
@@ -116,9 +124,8 @@ public class EnrollmentTests
     [Fact]
     public void InitializeEnrolsTheFirstCardAndBindsItsReader()
     {
-        var reader = Device("INIT");
         Install();
-        Line("+" + reader);
+        var reader = Plugged("INIT");
         Assert.Equal(0, Run("--initialize", dialog =>
         {
             var d = Verified(dialog());
@@ -136,9 +143,8 @@ public class EnrollmentTests
     [Fact]
     public void UnpluggedReaderClearsTheCardAndRetryBuildsANewReaderWindow()
     {
-        var reader = Device("RETRY");
         Install();
-        Line("+" + reader);
+        var reader = Plugged("RETRY");
         Assert.Equal(2, Run("--initialize", dialog =>
         {
             var d = Verified(dialog());
@@ -157,8 +163,7 @@ public class EnrollmentTests
     [Fact]
     public void AddAdminAddsANewCardAndRefusesAnEnrolledOne()
     {
-        var reader = Device("ADD");
-        Line("+" + reader);
+        var reader = Plugged("ADD");
         Install(reader);
         Assert.Equal(0, Run("--add-admin", dialog =>
         {
@@ -177,9 +182,7 @@ public class EnrollmentTests
     [Fact]
     public void BindReaderMovesTheBindingToTheReaderOfAnEnrolledCard()
     {
-        var (old, reader) = (Device("OLD"), Device("BIND"));
-        Line("+" + old);
-        Line("+" + reader);
+        var (old, reader) = (Plugged("OLD"), Plugged("BIND"));
         var cards = Install(old)["cards"]!.ToJsonString();
         Assert.Equal(0, Run("--bind-reader", dialog =>
         {

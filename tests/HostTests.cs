@@ -75,8 +75,7 @@ public class HostTests
     /// <summary>Installs the config with one card on a plugged-in reader.</summary>
     static string Enrolled(string name)
     {
-        var reader = EnrollmentTests.Device(name);
-        EnrollmentTests.Line("+" + reader);
+        var reader = EnrollmentTests.Plugged(name);
         EnrollmentTests.Install(reader);
         return reader;
     }
@@ -134,8 +133,7 @@ public class HostTests
         Assert.True(read["sampleRead"]!.GetValue<bool>());
         Assert.False(read["matched"]!.GetValue<bool>());
         // A card on another reader, or a challenge that is not a GUID, reads nothing.
-        var other = EnrollmentTests.Device("READ2");
-        EnrollmentTests.Line("+" + other);
+        var other = EnrollmentTests.Plugged("READ2");
         Assert.False(host.Read(other, EnrollmentTests.Card)["sampleRead"]!.GetValue<bool>());
         EnrollmentTests.Line(reader + " " + EnrollmentTests.Card);
         Thread.Sleep(400);
