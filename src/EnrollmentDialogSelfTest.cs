@@ -235,8 +235,7 @@ static class EnrollmentDialogSelfTest {
             // Later saves must start from the post-reset document; the pre-reset cfg would be
             // rejected as stale.
             cfg=resetJson;
-            // Deleting the backup keeps the directory to the single config file, so the final
-            // Directory.Delete does not fail on a non-empty directory.
+            // Deleting the backup keeps the directory to the single config file.
             File.Delete(reset);
             Ok(ReaderEnrollment.SaveEnrollment(path,cfg,true,false,Device,Card),"actual first administrator save completes on a temporary config");
             var saved=JsonNode.Parse(File.ReadAllText(path))!.AsObject(); var savedCards=saved["cards"]!.AsArray();
@@ -273,7 +272,7 @@ static class EnrollmentDialogSelfTest {
             // Adding a sixth card must throw before any write, leaving the full five-card file
             // unchanged.
             Rejected("sixth administrator cannot modify the full roster",()=>ReaderEnrollment.SaveEnrollment(path,added,false,true,Device,"5555555555"));
-        } finally { File.Delete(path); Directory.Delete(dir); }
+        } finally { File.Delete(path); Directory.Delete(dir, true); }
         Console.WriteLine(JsonSerializer.Serialize(new { count = checks.Count, note = "actual hidden WinForms enrollment dialog, scaled layout and legacy message preprocessing; raw reader frames and device notices are fixtures; scaling is not target-monitor DPI acceptance; no installed config, account, HID registration or real administrator card changed", checks }));
         void Rejected(string name, Action action) {
             // The bytes are captured before the action, so a rejection that still rewrote the file
