@@ -72,13 +72,13 @@ static class Native
     {
         if (WTSGetActiveConsoleSessionId() != session) return false;
         if (!WTSQuerySessionInformationW(IntPtr.Zero, session, 8, out var value, out var bytes)) return false;
-        bool locked;
+        bool active;
         // A buffer shorter than four bytes counts as not usable; the buffer is freed whichever way
         // the read goes.
-        try { locked = bytes >= 4 && Marshal.ReadInt32(value) == 0; }
+        try { active = bytes >= 4 && Marshal.ReadInt32(value) == 0; }
         finally { WTSFreeMemory(value); }
         // This flag comes from the zero check above; only that case goes on to the desktop check.
-        if (!locked) return false;
+        if (!active) return false;
         var desktop = OpenInputDesktop(0, false, 1);
         if (desktop == IntPtr.Zero) return false;
         try
