@@ -42,7 +42,7 @@ static class LedgerTrustStatus
     /// its raw bytes, then builds a chain with online revocation and the server-authentication
     /// usage.
     /// </summary>
-    internal static string CheckCurrentUserRoot(string thumbprint, string sha256)
+    internal static string CheckMachineRoot(string thumbprint, string sha256)
     {
         try
         {
@@ -101,7 +101,7 @@ static class LedgerTrustStatus
                 checkKey = roleKey;
                 // Results are reused for 30 seconds, then checked again.
                 nextCheck = DateTime.UtcNow.AddSeconds(30);
-                currentCheck = System.Threading.Tasks.Task.Run(() => CheckCurrentUserRoot(thumb, sha));
+                currentCheck = System.Threading.Tasks.Task.Run(() => CheckMachineRoot(thumb, sha));
                 // The first call after a change reports the file's phase; the store result appears
                 // on a later poll.
                 return modelPhase;

@@ -146,7 +146,7 @@ internal static class ReaderSelfTest
             """{"schema":1,"revision":19,"phase":"secret exception"}""")
             == "not-reported");
         Check(LedgerTrustStatus.Parse("malformed") == "not-reported");
-        Check(LedgerTrustStatus.CheckCurrentUserRoot(new string('0', 40), new string('0', 64))
+        Check(LedgerTrustStatus.CheckMachineRoot(new string('0', 40), new string('0', 64))
             == "machine-root-missing");
         string trustDir = Path.Combine(Path.GetTempPath(), "meltatra-trust-status-" + Guid.NewGuid());
         Directory.CreateDirectory(trustDir);
