@@ -133,7 +133,7 @@ static class EnrollmentDialogSelfTest {
             Ok(Legacy(form.CancelAction, Keys.Tab) && !form.IsDisposed, "scanner Tab cannot move button focus during capture");
             // The key is swallowed, and the card kept from the raw scan is still unchanged
             // afterwards.
-            Ok(Legacy(form.CancelAction, (Keys)Keys.D7) && form.CandidateCard == Card, "legacy digits never supply or modify the raw-input card");
+            Ok(Legacy(form.CancelAction, Keys.D7) && form.CandidateCard == Card, "legacy digits never supply or modify the raw-input card");
             // The same reader is reported as arriving again, and an unrelated reader arrives and
             // is removed; none of these may clear the candidate or change the status text.
             var status = form.Status.Text; form.DeviceChanged(Device, false); form.DeviceChanged("HID#unrelated", false); form.DeviceChanged("HID#unrelated", true);

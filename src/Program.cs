@@ -242,7 +242,7 @@ class Program
                 else if (op == "logoff" && sessionActive) response = new { id = requestId, accepted = Native.WTSLogoffSession(IntPtr.Zero, session, false) };
                 else response = new { id = requestId, accepted = false, sessionActive = false };
                 // Anonymous response types need the reflection resolver to serialize.
-                var responseBytes = JsonSerializer.SerializeToUtf8Bytes<object>(response, new JsonSerializerOptions {TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver()});
+                var responseBytes = JsonSerializer.SerializeToUtf8Bytes<object>(response, new JsonSerializerOptions {TypeInfoResolver = new DefaultJsonTypeInfoResolver()});
                 output.Write(BitConverter.GetBytes(responseBytes.Length));
                 output.Write(responseBytes);
                 output.Flush();

@@ -32,7 +32,7 @@ internal sealed class RawReader:NativeWindow
  /// The list is read twice, size first; the second call's count bounds Take, and only keyboard
  /// devices (type 1) whose names contain "HID#" are kept, without duplicates.
  /// </summary>
- public static string[] Devices(){uint n=0;uint size=(uint)Marshal.SizeOf(typeof(Device));if(GetRawInputDeviceList(null,ref n,size)==uint.MaxValue||n>512)return Array.Empty<string>();var all=new Device[n];uint c=GetRawInputDeviceList(all,ref n,size);return c==uint.MaxValue?Array.Empty<string>():System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Take(all,(int)c),d=>d.Type==1),d=>Name(d.Handle)).Where(n=>n.Contains("HID#",StringComparison.OrdinalIgnoreCase))));}
+ public static string[] Devices(){uint n=0;uint size=(uint)Marshal.SizeOf(typeof(Device));if(GetRawInputDeviceList(null,ref n,size)==uint.MaxValue||n>512)return Array.Empty<string>();var all=new Device[n];uint c=GetRawInputDeviceList(all,ref n,size);return c==uint.MaxValue?Array.Empty<string>():all.Take((int)c).Where(d=>d.Type==1).Select(d=>Name(d.Handle)).Where(n=>n.Contains("HID#",StringComparison.OrdinalIgnoreCase)).Distinct().ToArray();}
  protected override void WndProc(ref Message m){
   // 0xfe is a device arrival or removal notice (wParam 2 means removal). The cached name is used
   // because a removed device may no longer report one; it is dropped on removal and recached on
