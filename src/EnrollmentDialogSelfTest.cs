@@ -38,7 +38,7 @@ static class EnrollmentDialogSelfTest {
         // characters; ten digits span 0 to 46 after the start time.
         foreach (var c in card) { form.FeedReaderKey(path, c, false, now); form.FeedReaderKey(path, c, true, now + 1); now += 5; }
         // The optional carriage return ends the frame at once; without it the dialog must end the
-        // frame on its own, as tested at 140.
+        // frame on its own, as the no-Enter checks below test.
         if (enter) { form.FeedReaderKey(path, '\r', false, now); form.FeedReaderKey(path, '\r', true, now + 1); }
     }
     static bool Legacy(Control control, Keys key) {
@@ -175,7 +175,7 @@ static class EnrollmentDialogSelfTest {
         Ok(ReaderEnrollment.ResolveInitialize(Config(),false,false),"maintenance reader entry selects first enrollment when no administrator exists");
         var staleReaderConfig=Config(); staleReaderConfig["unlockReaderDeviceHash"]=RawReader.Hash(@"HID#old-computer");
         // A leftover device hash alone must not switch to rebinding; only a non-empty roster does,
-        // as shown at 159.
+        // as the rebinding check below shows.
         Ok(ReaderEnrollment.ResolveInitialize(staleReaderConfig,false,false),"stale reader hash without an administrator cannot force registered-card rebinding");
         using (var form = Dialog(staleReaderConfig)) { form.SetReaderAvailability(false); Authorize(form); Ok(form.SetupAuthorized && !form.IsDisposed && form.RetryReader.Enabled && form.Status.Text.Contains("AS-READER-INPUT"),"reader registration failure preserves password authorization and an actionable retry"); Scan(form,Device,1000,Card,true); Ok(!form.SaveAction.Enabled && form.CandidateCard==null,"unavailable input service cannot provide an administrator card"); Snap(form,"28-enrollment-input-unavailable"); form.SetReaderAvailability(true); Scan(form,Device,2000,Card,true); Scan(form,Device,3000,Card,true); Ok(form.SetupAuthorized && form.SaveAction.Enabled && form.CandidateDevice==Device,"retry recovers first enrollment on the new reader without entering the password again"); form.SetReaderAvailability(false); Ok(!form.SaveAction.Enabled && form.CandidateCard==null && form.SetupAuthorized,"reader failure invalidates a confirmed card but not the verified password"); }
         var addAdmin = Config();

@@ -141,8 +141,8 @@ internal static class ReaderEnrollment
  internal static bool SaveEnrollment(string path,System.Text.Json.Nodes.JsonObject expected,bool initialize,bool add,string device,string card)
  {
   if(card.Length!=10||!card.All(char.IsAsciiDigit)||device.Length==0||initialize&&add)throw new InvalidOperationException();
-  // Initialization requires the bootstrap fields captured at load to be well formed; line 109 then
-  // requires the file to still hold them unchanged.
+  // Initialization requires the bootstrap fields captured at load to be well formed; a later
+  // check then requires the file to still hold them unchanged.
   if(initialize&&(expected["bootstrapHash"]?.GetValue<string>() is not {Length:64} hash||!hash.All(char.IsAsciiHexDigit)||expected["bootstrapSalt"]?.GetValue<string>() is not {Length:32} bootstrapSalt||!bootstrapSalt.All(char.IsAsciiHexDigit)))throw new InvalidOperationException();
   var file=System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(path))!.AsObject();
   if(file["role"]?.GetValue<string>()!="after-sales"||file["userSid"]?.GetValue<string>()!=expected["userSid"]?.GetValue<string>()||file["cards"] is not System.Text.Json.Nodes.JsonArray cards)throw new InvalidOperationException();
