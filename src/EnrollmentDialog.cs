@@ -1,22 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http.Headers;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
-using System.Text.Json;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Security.Cryptography;
-using System.Net.Sockets;
-using System.Xml.Linq;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net.Http;
-using System.Security.Principal;
 using System.Windows.Forms;
-using Microsoft.Win32;
 sealed class EnrollmentDialog : Form
 {
     private static readonly Color Ink=Color.FromArgb(32,39,47); private static readonly Color Accent=Color.FromArgb(205,75,84); private static readonly Color Muted=Color.FromArgb(123,130,141);

@@ -1,12 +1,9 @@
 using System;
-using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
 
 /// <summary>
 /// Thin wrappers over Win32 session, desktop and lock calls, plus config checks shared by the agent
