@@ -78,14 +78,14 @@ static class LedgerTrustStatus
             // Reparse points and oversized or absent files are refused before reading.
             if (!file.Exists || file.Length > 8192 || file.Attributes.HasFlag(FileAttributes.ReparsePoint)) return "not-reported";
             var json = File.ReadAllText(file.FullName);
-            var modelPhase = Parse(json);
+            var phase = Parse(json);
             using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
             // "not-configured" counts only while no ledger URL is configured; with a URL set, the
             // state file is stale.
-            if (modelPhase == "not-configured") return ledgerUrl == "" ? modelPhase : "not-reported";
+            if (phase == "not-configured") return ledgerUrl == "" ? phase : "not-reported";
             if (root.GetProperty("ledgerUrl").GetString() != ledgerUrl) return "not-reported";
-            if (modelPhase is not ("machine-root-migrated" or "machine-root-already-approved")) return modelPhase;
+            if (phase is not ("machine-root-migrated" or "machine-root-already-approved")) return phase;
             if (!root.GetProperty("machineStoreVerified").GetBoolean()) return "not-reported";
             var thumb = root.GetProperty("thumbprint").GetString() ?? "";
             var sha = root.GetProperty("sha256").GetString() ?? "";
@@ -95,7 +95,7 @@ static class LedgerTrustStatus
             var roleKey = ledgerUrl + thumb + sha + file.LastWriteTimeUtc.Ticks;
             // While a check runs, the key being checked reports the file's phase; any other key
             // reports "not-reported" until that check finishes.
-            if (currentCheck is {IsCompleted: false}) return roleKey == checkKey ? modelPhase : "not-reported";
+            if (currentCheck is {IsCompleted: false}) return roleKey == checkKey ? phase : "not-reported";
             if (roleKey != checkKey || DateTime.UtcNow >= nextCheck)
             {
                 checkKey = roleKey;
@@ -104,9 +104,9 @@ static class LedgerTrustStatus
                 currentCheck = System.Threading.Tasks.Task.Run(() => CheckMachineRoot(thumb, sha));
                 // The first call after a change reports the file's phase; the store result appears
                 // on a later poll.
-                return modelPhase;
+                return phase;
             }
-            return currentCheck?.IsCompletedSuccessfully == true ? currentCheck.Result : modelPhase;
+            return currentCheck?.IsCompletedSuccessfully == true ? currentCheck.Result : phase;
         }
         catch { return "not-reported"; }
     }
